@@ -33,6 +33,22 @@ namespace OriginsStaffs
         private float m_travelled;
         private bool m_done;
 
+        /// <summary>
+        /// The living sosig that the last bolt stopped on.
+        /// </summary>
+        public static Sosig HitEnemy;
+
+        /// <summary>
+        /// The reach within which the whirlwind flings and gibs (BO2: 100 in), as a vector.
+        /// </summary>
+        public static Vector3 PullCone = new Vector3(0f, 0f, 2.54f);
+
+        // The wind ball's whirlwind is the player's: what it kills is credited to the player's IFF.
+        public static int BallIFF(Vector3 from)
+        {
+            return GM.CurrentPlayerBody.GetPlayerIFF();
+        }
+
         public void Launch(Vector3 velocity)
         {
             m_velocity = velocity;
@@ -98,6 +114,7 @@ namespace OriginsStaffs
                 // A hit already overlapping at the start of the cast reports a zero point, so the
                 // point is rebuilt from the hit distance along the step.
                 Vector3 at = blocker.point != Vector3.zero ? blocker.point : transform.position + (step / d) * blocker.distance;
+                if (target != null) HitEnemy = target.S;
                 if (target != null) OnSosigHit(target); // the flight ends on first contact
                 // The 3 cm push along the normal keeps the impact effect out of the surface.
                 End(ImpactPrefab, at + blocker.normal * 0.03f, Quaternion.LookRotation(blocker.normal != Vector3.zero ? blocker.normal : -m_velocity));
