@@ -22,6 +22,16 @@ namespace OriginsStaffs.Tests
         }
 
         protected string Log { get { return m_log.ToString(); } }
+
+        // Runs a script of the example's actions.
+        protected void Play(string script)
+        {
+            foreach (string line in script.Split('\n')) H.Do(line);
+        }
+
+        protected static float Integrity(FistVR.Sosig s) { return StaffDamage.Torso(s).GetIntegrityRatio(); }
+        protected static bool Dead(FistVR.Sosig s) { return s.BodyState == FistVR.Sosig.SosigBodyState.Dead; }
+        protected static bool Gibbed(FistVR.Sosig s) { return s.Links.TrueForAll(l => l == null); }
         protected int Count(string text) { return Regex.Matches(Log, Regex.Escape(text)).Count; }
 
         public void Dispose() { Console.SetOut(m_out); }
