@@ -11,11 +11,21 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        private static readonly string[] s_layers = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "Environment", "", "", "", "", "", "", "", "", "", "AgentBody" };
         public int value;
         public static implicit operator int(LayerMask m) { return m.value; }
         public static implicit operator LayerMask(int v) { return new LayerMask { value = v }; }
-        public static int NameToLayer(string layerName) { return string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(s_layers, layerName); }
+
+        // The host's layers: the level's floor and walls, and the sosigs' bodies.
+        public static int NameToLayer(string layerName)
+        {
+            switch (layerName)
+            {
+                case "Default": return 0;
+                case "Environment": return 8;
+                case "AgentBody": return 18;
+                default: return -1;
+            }
+        }
     }
 
     public struct RaycastHit
