@@ -73,6 +73,14 @@ namespace OriginsStaffs.Tests
         }
 
         [Fact]
+        public void DroppingTheStaffCancelsTheFollowUpGrenades()
+        {
+            H.Spawn("fire_upgraded");
+            Play("aim 0 -0.22 1\ntrigger 1\nwait 2.2\ntrigger 0\nletgo\nwait 1.5");
+            Assert.Single(Object.FindObjectsOfType<StaffFirePool>());
+        }
+
+        [Fact]
         public void AGrenadeBouncesOffALivingSosigAndSticksToTheLevel()
         {
             Sosig s = H.PlaceSosig(0f, 3f, true);
