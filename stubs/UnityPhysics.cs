@@ -153,12 +153,7 @@ namespace UnityEngine
 
         private static List<Collider> Colliders()
         {
-            var all = new List<Collider>();
-            foreach (GameObject go in Engine.Objects())
-                if (go.activeInHierarchy)
-                    foreach (Component c in go.m_components)
-                        if (c is Collider col && col.enabled && !col.m_destroyed) all.Add(col);
-            return all;
+            return new List<Collider>(Object.FindObjectsOfType<Collider>()).FindAll(c => c.enabled);
         }
 
         private static List<Collider> Query(int mask, QueryTriggerInteraction q)
