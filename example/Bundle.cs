@@ -50,9 +50,10 @@ namespace OriginsStaffs.Example
         static GameObject Effect(string name, float lifetime, bool spins = false)
         {
             GameObject go = Child(null, name, Vector3.zero);
-            go.AddComponent<StaffImpactSound>().Clips = new[] { new AudioClip { name = name + "_a" }, new AudioClip { name = name + "_b" } };
-            go.GetComponent<StaffImpactSound>().VolumeRange = new Vector2(0.8f, 1f);
-            go.GetComponent<StaffImpactSound>().PitchRange = new Vector2(0.9f, 1.1f);
+            var sound = go.AddComponent<StaffImpactSound>();
+            sound.Clips = new[] { new AudioClip { name = name + "_a" }, new AudioClip { name = name + "_b" } };
+            sound.VolumeRange = new Vector2(0.8f, 1f);
+            sound.PitchRange = new Vector2(0.9f, 1.1f);
             var fx = go.AddComponent<StaffTimedEffect>();
             fx.Lifetime = lifetime;
             fx.FlashLight = go.AddComponent<Light>();
