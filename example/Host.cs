@@ -145,26 +145,35 @@ namespace OriginsStaffs.Example
         {
             string[] w = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
             if (w.Length == 0 || w[0].StartsWith("#")) return;
-            Func<int, float> f = i => float.Parse(w[i], CultureInfo.InvariantCulture);
+            Func<int, float> f = i => i < w.Length && float.TryParse(w[i], NumberStyles.Float, CultureInfo.InvariantCulture, out float v) ? v : throw new CannotRead();
             FVRViveHand hand = w.Length > 1 && w[1] == "left" ? Left : Right;
-            switch (w[0])
+            try
             {
-                case "spawn": Spawn(w[1] + (w.Length > 2 ? "_upgraded" : "")); break;
-                case "sosig": PlaceSosig(f(1), f(2), w.Length > 3); break;
-                case "wall": Block("Wall", new Vector3(f(1), 1.5f, f(2)), new Vector3(f(3), 3f, f(4))); break;
-                case "aim": Aim(new Vector3(f(1), f(2), f(3))); break;
-                case "trigger": Right.Input.TriggerFloat = f(1); Engine.Tick(); break;
-                case "release": PressRelease(); Engine.Tick(); break;
-                case "grip": GrabGrip(Left); Engine.Tick(); break;
-                case "grab": Grab(hand, Staff); Engine.Tick(); break;
-                case "letgo": LetGo(hand); Engine.Tick(); break;
-                case "move": hand.transform.position = new Vector3(f(2), f(3), f(4)); Engine.Tick(); break;
-                case "stow": Stow(); Engine.Tick(); break;
-                case "wait": Engine.Run(f(1)); break;
-                case "status": Console.Write(Status()); break;
-                default: Console.WriteLine("unknown action: " + w[0]); break;
+                switch (w[0])
+                {
+                    case "spawn":
+                        string key = w.Length > 1 ? w[1] + (w.Length > 2 ? "_upgraded" : "") : "";
+                        Spawn(m_prefabs.ContainsKey(key) ? key : throw new CannotRead()); break;
+                    case "sosig": PlaceSosig(f(1), f(2), w.Length > 3); break;
+                    case "wall": Block("Wall", new Vector3(f(1), 1.5f, f(2)), new Vector3(f(3), 3f, f(4))); break;
+                    case "aim": Aim(new Vector3(f(1), f(2), f(3))); break;
+                    case "trigger": Right.Input.TriggerFloat = f(1); Engine.Tick(); break;
+                    case "release": PressRelease(); Engine.Tick(); break;
+                    case "grip": GrabGrip(Left); Engine.Tick(); break;
+                    case "grab": Grab(hand, Staff); Engine.Tick(); break;
+                    case "letgo": LetGo(hand); Engine.Tick(); break;
+                    case "move": hand.transform.position = new Vector3(f(2), f(3), f(4)); Engine.Tick(); break;
+                    case "stow": Stow(); Engine.Tick(); break;
+                    case "wait": Engine.Run(f(1)); break;
+                    case "status": Console.Write(Status()); break;
+                    default: Console.WriteLine("unknown action: " + w[0]); break;
+                }
             }
+            catch (CannotRead) { Console.WriteLine("cannot read: " + line.Trim()); }
         }
+
+        // A word of the line that the example can't read: raised before the action does anything.
+        class CannotRead : Exception { }
 
         public static float Glow(Renderer r)
         {

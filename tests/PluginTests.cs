@@ -21,5 +21,16 @@ namespace OriginsStaffs.Tests
             Assert.Equal(new[] { "origins_staffs" }, load.Bundles);
             Assert.Equal(Path.GetDirectoryName(typeof(OriginsStaffsPlugin).Assembly.Location), load.Folder);
         }
+
+        [Fact]
+        public void TheStartSaysWhichLineItCannotReadAndGoesOn()
+        {
+            Play("spawn water\ntrigger\nsosig a b\nspawn fire");
+
+            Assert.Equal(3, Count("cannot read: "));
+            Assert.Contains("cannot read: sosig a b", Log);
+            Assert.Empty(H.Sosigs);
+            Assert.Equal("FireStaff(Clone)", H.Staff.name);
+        }
     }
 }
