@@ -71,6 +71,9 @@ namespace OriginsStaffs
                         RaycastHit hit;
                         if (Physics.Raycast(muzzle.position, muzzle.forward, out hit, OrbRange, BlockerMask, QueryTriggerInteraction.Ignore))
                             end = hit.point - muzzle.forward * 0.3f;
+                        // A wall nearer than the start distance: the ball starts where it stops,
+                        // this side of the wall.
+                        if (Vector3.Dot(end - start, muzzle.forward) < 0f) start = end;
                         GameObject go = Instantiate(OrbPrefab.gameObject, start, muzzle.rotation);
                         // 20.32 m / 8 s = 2.54 m/s, worked out from the full range even when a
                         // wall shortens the path.
@@ -99,9 +102,9 @@ namespace OriginsStaffs
                 // The muzzle is read again for each follow-up, so it follows where the staff
                 // points now.
                 Transform muzzle = staff.GetMuzzle();
-                // Follow-up i turns 5 × i degrees about the muzzle's x axis, 10 for the second,
-                // plus a random turn within ±15 degrees about y.
-                Lob(muzzle.position, muzzle.rotation * Quaternion.Euler(5f * i, Random.Range(-15f, 15f), 0f));
+                // Follow-up i pitches up 5 × i degrees (a negative turn about the muzzle's x axis),
+                // 10 for the second, plus a random turn within ±15 degrees about y.
+                Lob(muzzle.position, muzzle.rotation * Quaternion.Euler(-5f * i, Random.Range(-15f, 15f), 0f));
                 staff.ExtraShotEffects();
             }
         }

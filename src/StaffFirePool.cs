@@ -46,10 +46,7 @@ namespace OriginsStaffs
             float left = Duration;
             while (left > 0f)
             {
-                // Only the final pass queries twice the radius. With Duration 5 and Step 0.2 that
-                // is the pass at 0.2 s left, reaching 4.06 m instead of 2.03 m.
-                float q = left - Step > 0f ? Radius : Radius * 2f;
-                List<KeyValuePair<Sosig, SosigLink>> near = StaffDamage.SosigsNearSorted(centre, q);
+                List<KeyValuePair<Sosig, SosigLink>> near = StaffDamage.SosigsNearSorted(centre, Radius);
                 yield return new WaitForSeconds(Step);
                 left -= Step;
 

@@ -106,9 +106,10 @@ namespace OriginsStaffs
                     SosigLink torso = StaffDamage.Torso(s);
                     if (torso == null || Vector3.Distance(transform.position, torso.transform.position) > Range) continue;
 
-                    // m_zapped keeps one Zap per sosig; a sosig already held by a Zap is still
-                    // added here and takes this pulse as well.
-                    if (!m_zapped.Contains(s)) StartCoroutine(Zap(s));
+                    // m_zapped keeps one Zap per sosig; a sosig already held by a Zap takes its
+                    // pulses from the Zap, so only a new grab takes this pulse.
+                    if (m_zapped.Contains(s)) continue;
+                    StartCoroutine(Zap(s));
                     hurt.Add(new KeyValuePair<Sosig, SosigLink>(s, torso));
                 }
 

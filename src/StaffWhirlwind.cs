@@ -88,8 +88,8 @@ namespace OriginsStaffs
                 if (Range <= SourceRadius || (t.transform.position - centre).magnitude - 1.25f <= Range) continue;
                 Vector3 p = physicsLib.LinecastWorld(centre, t.transform.position);
                 Vector3 o = s.Links[1].transform.position - p;
-                if (Vector3.Dot(o, Vector3.forward) / new Vector2(10f, 3f).sqrMagnitude
-                    + Vector3.Dot(o, Vector3.right) / new Vector2(3f, 10f).sqrMagnitude > 1f) continue;
+                if (Mathf.Pow(Vector3.Dot(o, Vector3.forward), 2f) / new Vector2(10f, 3f).sqrMagnitude
+                    + Mathf.Pow(Vector3.Dot(o, Vector3.right), 2f) / new Vector2(3f, 10f).sqrMagnitude > 1f) continue;
 
                 Sosig s2 = s;
                 Vector3 c = t.transform.position;
@@ -107,8 +107,9 @@ namespace OriginsStaffs
             // start before End stops the loop.
             for (int i = 0; i < ranked.Count; i++)
             {
-                // A destroyed entry stops all later grabs, not just its own.
-                if (!m_active || ranked[i].Key == null) break;
+                // A destroyed entry skips only its own grab.
+                if (!m_active) break;
+                if (ranked[i].Key == null) continue;
                 StartCoroutine(Drag(ranked[i].Key));
                 yield return new WaitForSeconds(GrabInterval);
             }
@@ -126,7 +127,8 @@ namespace OriginsStaffs
             for (int i = 0; i < GM.Sosigs.Count; i++)
             {
                 yield return null;
-                if (!m_active) yield break;
+                // The list may have shrunk during the frame.
+                if (!m_active || i >= GM.Sosigs.Count) yield break;
 
                 Sosig s = GM.Sosigs[i];
                 // Grabbed Sosigs are left to Drag's own kill check.

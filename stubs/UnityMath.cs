@@ -171,6 +171,7 @@ namespace UnityEngine
     public static class Mathf
     {
         public static float Sin(float f) { return (float)Math.Sin(f); }
+        public static float Pow(float f, float p) { return (float)Math.Pow(f, p); }
         public static float Abs(float f) { return Math.Abs(f); }
         public static int FloorToInt(float f) { return (int)Math.Floor(f); }
         public static int RoundToInt(float f) { return (int)Math.Round(f); }

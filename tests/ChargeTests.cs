@@ -96,6 +96,16 @@ namespace OriginsStaffs.Tests
         }
 
         [Fact]
+        public void AFirePoolBurnsNothingBeyondItsRadius()
+        {
+            Sosig outside = H.PlaceSosig(3f, 5f, true);
+            StaffFirePool prefab = H.Spawn("fire_upgraded").ChargedShots[0].GrenadePrefab.PoolPrefab;
+            Object.Instantiate(prefab.gameObject, new Vector3(0f, 0f, 5f), Quaternion.identity);
+            Engine.Run(5.5f);
+            Assert.Equal(1f, Integrity(outside));
+        }
+
+        [Fact]
         public void IceBlizzardShattersEverySosigInItsRadiusAndANewOneEndsTheOld()
         {
             Sosig weak = H.PlaceSosig(0f, 9f);
@@ -114,11 +124,15 @@ namespace OriginsStaffs.Tests
         public void WindWhirlwindFlingsTheEnemyHitDragsAndGibsTheRest()
         {
             Sosig struck = H.PlaceSosig(0f, -8f);
+            Sosig gone = H.PlaceSosig(-1.5f, -6f, true);
             Sosig dragged = H.PlaceSosig(1.5f, -6f, true);
             Sosig close = H.PlaceSosig(0.5f, -1.5f, true);
             H.Spawn("wind_upgraded");
             Play("aim 0 -0.1 -1\ntrigger 1\nwait 1.2\ntrigger 0\nwait 0.3");
             Assert.Same(struck, StaffBolt.HitEnemy);
+            // The struck one is flung as the sosigs are ranked; one ranked sosig then goes before its grab.
+            for (int i = 0; i < 100 && !Dead(struck); i++) Engine.Tick();
+            Object.Destroy(gone.gameObject);
             Engine.Run(6f);
 
             Assert.True(Dead(struck) && !Gibbed(struck) && struck.Links[1].R.velocity.magnitude > 7f);
@@ -147,6 +161,25 @@ namespace OriginsStaffs.Tests
             Assert.False(orb.GetComponent<Light>().enabled);
             Engine.Run(1.4f);
             Assert.Empty(Object.FindObjectsOfType<StaffLightningOrb>());
+        }
+
+        [Fact]
+        public void AWallNearerThanTheOrbsStartKeepsTheOrbThisSide()
+        {
+            H.Block("Wall", new Vector3(0f, 1.5f, 3f), new Vector3(4f, 3f, 0.2f));
+            H.Spawn("lightning_upgraded");
+            Play("trigger 1\nwait 1.2\ntrigger 0");
+            Assert.True(Assert.Single(Object.FindObjectsOfType<StaffLightningOrb>()).transform.position.z < 2.9f);
+        }
+
+        [Fact]
+        public void TheOrbPulsesASosigInItsRangeOnceASecond()
+        {
+            H.PlaceSosig(0f, 5f, true);
+            StaffLightningOrb prefab = H.Spawn("lightning_upgraded").ChargedShots[0].OrbPrefab;
+            Object.Instantiate(prefab.gameObject, new Vector3(0f, 1.2f, 3f), Quaternion.identity);
+            Engine.Run(3.2f);
+            Assert.Equal(3, Count("hurt Sosig 1"));
         }
 
         [Fact]
