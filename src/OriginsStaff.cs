@@ -272,9 +272,9 @@ namespace OriginsStaffs {
 				bool twoHanded = IsHeld && m_hand != null && QuickbeltSlot == null && SupportHeld;
 				// Positive when the trigger hand is ahead of the support hand along the staff's
 				// forward.
-				float typeSign = twoHanded ? Vector3.Dot(
+				float gap = twoHanded ? Vector3.Dot(
 					m_hand.Input.Pos - Support.m_hand.Input.Pos, transform.forward) : 0f;
-				Lever.Tick(twoHanded, typeSign, Time.deltaTime);
+				Lever.Tick(twoHanded, gap, Time.deltaTime);
 			}
 			if (m_refire > 0f) {
 				m_refire -= Time.deltaTime;

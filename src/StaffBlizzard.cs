@@ -81,14 +81,14 @@ namespace OriginsStaffs
                     if (StopOnEnd[i] != null) StopOnEnd[i].Stop(true, ParticleSystemStopBehavior.StopEmitting);
             // Start values are captured so the fade is linear from them to zero over 1.5 s; at
             // 0.75 s both are at half.
-            float v = Loop == null ? 0f : Loop.volume;
-            float i2 = StormLight == null ? 0f : StormLight.intensity;
+            float volume = Loop == null ? 0f : Loop.volume;
+            float intensity = StormLight == null ? 0f : StormLight.intensity;
             float t = 0f;
             while (t < 1.5f)
             {
                 float f = 1f - t / 1.5f;
-                if (Loop != null) Loop.volume = v * f;
-                if (StormLight != null) StormLight.intensity = i2 * f;
+                if (Loop != null) Loop.volume = volume * f;
+                if (StormLight != null) StormLight.intensity = intensity * f;
                 yield return null;
                 t += Time.deltaTime;
             }

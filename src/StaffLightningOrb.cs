@@ -224,10 +224,10 @@ namespace OriginsStaffs
             float dist = along.magnitude;
             // Sideways axes for the jitter; if the arc is near vertical, the cross with up
             // vanishes and right is used instead.
-            Vector3 any = Vector3.Cross(along, Vector3.up);
-            if (any.sqrMagnitude < 0.0001f) any = Vector3.right;
-            any.Normalize();
-            Vector3 other = Vector3.Cross(any, along).normalized;
+            Vector3 side = Vector3.Cross(along, Vector3.up);
+            if (side.sqrMagnitude < 0.0001f) side = Vector3.right;
+            side.Normalize();
+            Vector3 other = Vector3.Cross(side, along).normalized;
 
             int n = line.positionCount;
             for (int i = 0; i < n; i++)
@@ -237,7 +237,7 @@ namespace OriginsStaffs
                 // get none, so the arc meets the ball and the torso.
                 float dev = (i == 0 || i == n - 1) ? 0f : dist * 0.06f;
                 line.SetPosition(i, from + along * t
-                    + any * Random.Range(-dev, dev)
+                    + side * Random.Range(-dev, dev)
                     + other * Random.Range(-dev, dev));
             }
         }

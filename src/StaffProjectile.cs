@@ -236,16 +236,16 @@ namespace OriginsStaffs
             {
                 Sosig s = entry.Key;
                 // True only for the sosig that took the direct hit.
-                bool direction = s == hit;
+                bool directHit = s == hit;
                 Vector3 from = entry.Value.transform.position;
 
                 // a sosig behind a wall or the ground is not caught, unless it took the direct hit
-                if (!direction && StaffDamage.Blocked(centre, from, BlockerMask)) continue;
+                if (!directHit && StaffDamage.Blocked(centre, from, BlockerMask)) continue;
 
                 // Falls from inner to outer across the radius: 2050 and 1750 give 1900 at half
                 // radius, and a direct hit adds 2050.
                 float hurt = Mathf.Lerp(Bo2Inner, Bo2Outer, Mathf.Clamp01(Vector3.Distance(centre, from) / SplashRadius));
-                if (direction) hurt += Bo2Direct;
+                if (directHit) hurt += Bo2Direct;
 
                 SosigLink torso = StaffDamage.Torso(s) ?? entry.Value;
                 StaffDamage.SpawnOn(TargetEffectPrefab, torso.transform, torso.transform.position);
