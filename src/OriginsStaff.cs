@@ -1,7 +1,6 @@
 using System;
 using FistVR;
 using UnityEngine;
-using UnityEngine.Audio;
 
 namespace OriginsStaffs {
 	public class OriginsStaff : FVRFireArm {
@@ -477,7 +476,7 @@ namespace OriginsStaffs {
 			}
 			Recoil(IsTwoHandStabilized(), IsForegripStabilized(), IsShoulderStabilized(),
 				null, 1f);
-				if (m_hand != null) {
+			if (m_hand != null) {
 				m_hand.Buzz(m_hand.Buzzer.Buzz_GunShot);
 			}
 			if (SupportHeld) {
@@ -555,17 +554,17 @@ namespace OriginsStaffs {
 			switch (type) {
 				case FVRPooledAudioType.GunShot:
 					if (m_pool_shot != null) {
-						m_pool_shot.PlayClip(ev, pos, (AudioMixerGroup)null);
+						m_pool_shot.PlayClip(ev, pos, null);
 					}
 					break;
 				case FVRPooledAudioType.GunMech:
 					if (m_pool_mechanics != null) {
-						m_pool_mechanics.PlayClip(ev, pos, (AudioMixerGroup)null);
+						m_pool_mechanics.PlayClip(ev, pos, null);
 					}
 					break;
 				case FVRPooledAudioType.GunHand:
 					if (m_pool_handling != null) {
-						m_pool_handling.PlayClip(ev, pos, (AudioMixerGroup)null);
+						m_pool_handling.PlayClip(ev, pos, null);
 					}
 					break;
 				default:

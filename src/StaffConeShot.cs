@@ -67,15 +67,13 @@ namespace OriginsStaffs {
 			m_name = name;
 			m_iff = iff;
 
-			Vector3 forward = m_forward;
-
 			// Nearest first: FireIce and FireWind both rely on this order to pick the closest
 			// sosigs. With the cone off the list stays empty, so only bolt contacts count.
 			var near = UsesCone
 				? StaffDamage.SosigsNear(m_origin, Range).OrderBy(p => (p.Value.transform.position - m_origin).sqrMagnitude).ToList()
 				: new List<KeyValuePair<Sosig, SosigLink>>();
 
-			int hit = Element == StaffElement.Ice ? FireIce(forward, near) : FireWind(forward, near);
+			int hit = Element == StaffElement.Ice ? FireIce(m_forward, near) : FireWind(m_forward, near);
 
 			if (UsesCone) Debug.Log("[OriginsStaffs] " + m_name + ": " + near.Count + " sosig(s) within " + Range.ToString("0.0") + " m, " + hit + " in the cone");
 		}

@@ -120,7 +120,6 @@ namespace OriginsStaffs
                 for (int i = 0; i < hurt.Count; i++)
                 {
                     Sosig s = hurt[i].Key;
-                    SosigLink torso = hurt[i].Value;
                     if (s == null || s.BodyState == Sosig.SosigBodyState.Dead || !m_killing) continue;
                     SosigLink now = StaffDamage.Torso(s); // the body may have shifted since
                     if (now == null || Vector3.Distance(transform.position, now.transform.position) > Range) continue;

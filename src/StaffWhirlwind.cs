@@ -91,13 +91,11 @@ namespace OriginsStaffs
                 if (Mathf.Pow(Vector3.Dot(o, Vector3.forward), 2f) / new Vector2(10f, 3f).sqrMagnitude
                     + Mathf.Pow(Vector3.Dot(o, Vector3.right), 2f) / new Vector2(3f, 10f).sqrMagnitude > 1f) continue;
 
-                Sosig s2 = s;
-                Vector3 c = t.transform.position;
                 // A Sosig within the pull cone's length of the centre is flung with a coin flip;
                 // beyond it, only the bolt's hit enemy is flung, and always as the source.
-                if ((c - centre).sqrMagnitude <= StaffBolt.PullCone.sqrMagnitude) Fling(s2, false);
-                else if (s2 != StaffBolt.HitEnemy) continue;
-                else Fling(s2, true);
+                if ((t.transform.position - centre).sqrMagnitude <= StaffBolt.PullCone.sqrMagnitude) Fling(s, false);
+                else if (s != StaffBolt.HitEnemy) continue;
+                else Fling(s, true);
             }
 
             // Both timers start after StartDelay, so fading begins 0.5 + 7 = 7.5 s after spawn.
